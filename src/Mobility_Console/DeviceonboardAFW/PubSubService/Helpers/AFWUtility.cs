@@ -8,8 +8,6 @@ using AfwPubSubService.Models;
 
 namespace AfwPubSubService.Helpers
 {
-    delegate T OnQueryResult<T>(OdbcDataReader DBreader, object UserObject);
-
     static class DbUtility
     {
         public static bool CheckConnection(string connectionstring = null)
