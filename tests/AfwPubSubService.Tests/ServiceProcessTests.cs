@@ -21,13 +21,7 @@ namespace AfwPubSubService.Tests
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             }
             Directory.CreateSymbolicLink(Path.Combine(dir, "runtimes"), Path.Combine(AppContext.BaseDirectory, "runtimes"));
-            Configuration config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(dir, "AfwPubSubService.dll.config") }, ConfigurationUserLevel.None);
-            foreach (string setting in new[] { "ThreadSleepInMs=300", "WorkerThreadSleepInMs=100", "NumberOfWorkers=2", "APIAuthenticationToken=not-the-server-key" })
-            {
-                config.AppSettings.Settings.Remove(setting.Split('=')[0]);
-                config.AppSettings.Settings.Add(setting.Split('=')[0], setting.Split('=')[1]);
-            }
-            config.Save();
+            Configure(dir, "ThreadSleepInMs=300", "WorkerThreadSleepInMs=100", "NumberOfWorkers=2", "APIAuthenticationToken=not-the-server-key");
             using (Customer customer = new Customer())
             {
                 string user = Guid.NewGuid().ToString("N"), product = "app:" + Guid.NewGuid().ToString("N"), laterProduct = "app:" + Guid.NewGuid().ToString("N");
@@ -40,13 +34,24 @@ namespace AfwPubSubService.Tests
 
                 // the default key, written back by the settings, is the server's; acknowledged notifications don't come again
                 int logLength = Log(dir).Length;
-                config.AppSettings.Settings.Remove("APIAuthenticationToken");
-                config.Save();
+                Configure(dir, "APIAuthenticationToken");
                 customer.Notify("installFailure", "installFailureEvent", new { failureReason = "timeout", failureDetails = "no space", productId = laterProduct });
                 RunUntil(dir, () => StoredRows(dir, user) == 0 && Log(dir).Contains(laterProduct));
                 Assert.Contains("<api-authentication-token>", customer.Received());
                 Assert.DoesNotContain(product, Log(dir).Substring(logLength));
             }
+        }
+
+        /// <summary>Sets each "key=value" in the program's settings file; a key alone is removed.</summary>
+        static void Configure(string dir, params string[] settings)
+        {
+            Configuration config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(dir, "AfwPubSubService.dll.config") }, ConfigurationUserLevel.None);
+            foreach (string[] setting in settings.Select(s => s.Split('=')))
+            {
+                config.AppSettings.Settings.Remove(setting[0]);
+                if (setting.Length > 1) config.AppSettings.Settings.Add(setting[0], setting[1]);
+            }
+            config.Save();
         }
 
         static string Log(string dir)
