@@ -41,6 +41,7 @@ namespace AfwPubSubService.Tests
                 string[] row = DbUtility.ExecuteQueryForStringRow("select enterprise_id_afwenrollment, pubsub_topic_afwenrollment from afwenrollment where customer_id_afwenrollment = ?", new[] { customer.Id });
                 Assert.Equal(new[] { customer.EnterpriseId, null }, row);
                 Assert.Equal("none", DbUtility.ExecuteQueryForString("select dns_customer from customer where customer_id_customer = ?", new[] { "no-such-customer" }, "none"));
+                Assert.Equal(new[] { "postgres" }, DbUtility.ExecuteQueryForUpdateWithResult(AppConstants.MainDBConnectionString.Replace("Database=suremdmdb", "Database=postgres"), "select current_database()"));
             }
         }
 
@@ -61,19 +62,22 @@ namespace AfwPubSubService.Tests
         [Fact]
         public void LocalStoreKeepsOneRecentRowPerUser()
         {
-            string user = Guid.NewGuid().ToString("N"), staleUser = Guid.NewGuid().ToString("N");
+            string user = Guid.NewGuid().ToString("N"), staleUser = Guid.NewGuid().ToString("N"), lateUser = Guid.NewGuid().ToString("N");
             SQLiteUtility.InitialiseDB();
             SQLiteUtility.InsertNewDeviceInfo(new NewDeviceData { UserId = user, DeviceId = "old-device", CustomerId = "c", EnterpriseId = "e" });
             SQLiteUtility.InsertNewDeviceInfo(new NewDeviceData { UserId = user, DeviceId = "new-device", CustomerId = "c", EnterpriseId = "e" });
             SQLiteUtility.InsertNewDeviceInfo(new NewDeviceData { UserId = staleUser, DeviceId = "d", CustomerId = "c", EnterpriseId = "e" });
+            SQLiteUtility.InsertNewDeviceInfo(new NewDeviceData { UserId = lateUser, DeviceId = "d", CustomerId = "c", EnterpriseId = "e" });
             using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + AppDomain.CurrentDomain.BaseDirectory + "\\AfwPubSubBriroTix.db"))
             {
                 connection.Open();
                 new SQLiteCommand("update afwnewdevpubsub set time_pubusb = datetime('now', '-3 days') where user_id_pubsub = '" + staleUser + "'", connection).ExecuteNonQuery();
+                new SQLiteCommand("update afwnewdevpubsub set time_pubusb = datetime('now', 'start of day', '-1 second') where user_id_pubsub = '" + lateUser + "'", connection).ExecuteNonQuery();
 
                 var events = SQLiteUtility.ReadNewDeviceEvents();
                 Assert.Equal("new-device", Assert.Single(events, e => e.UserId == user).DeviceId);
                 Assert.DoesNotContain(events, e => e.UserId == staleUser);
+                Assert.Contains(events, e => e.UserId == lateUser);
                 Assert.Equal(0L, new SQLiteCommand("select count(*) from afwnewdevpubsub where user_id_pubsub = '" + staleUser + "'", connection).ExecuteScalar());
             }
 

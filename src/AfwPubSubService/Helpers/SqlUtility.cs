@@ -101,9 +101,9 @@ namespace AfwPubSubService.Helpers
             List<NewDeviceData> newDevInfo = new List<NewDeviceData>();
 
             string selectQuery = @"select user_id_pubsub, device_id_pubsub, time_pubusb, customer_id_pubsub, enterprise_id_pubsub from afwnewdevpubsub
-                               where date(time_pubusb,'+1 day') > DATETIME('now')";
+                               where datetime(time_pubusb,'+1 day') > DATETIME('now')";
 
-            string deleteQuery = "delete from afwnewdevpubsub where date(time_pubusb,'+1 day') < DATETIME('now')";
+            string deleteQuery = "delete from afwnewdevpubsub where datetime(time_pubusb,'+1 day') < DATETIME('now')";
 
             try
             {

@@ -152,7 +152,8 @@ namespace AfwPubSubService.Helpers
             return DbUtility.ExecuteQuery(query,
                  parameters,
                  ReadRowsUpdatedWithResult,
-                 null);
+                 null,
+                 ConnectionString);
         }
 
         public static bool ExecuteQueryForAnyResult(string query, string[] parameters = null)
