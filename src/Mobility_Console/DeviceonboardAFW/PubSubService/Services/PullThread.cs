@@ -54,12 +54,12 @@ namespace AfwPubSubService
             {
                 while (DBreader.Read())
                 {
-                    EnrollmentDetails td = new EnrollmentDetails();
-                    td.CustomerId = DbUtility.ReadDbColumn(DBreader, 0);
-                    td.EnterpriseId = DbUtility.ReadDbColumn(DBreader, 1);
-                    td.ESAcountEmail = DbUtility.ReadDbColumn(DBreader, 2);
-                    td.ESAPrivateKey = DbUtility.ReadDbColumn(DBreader, 3);
-                    listOfCustomers.TryAdd(td);
+                    EnrollmentDetails customerDetails = new EnrollmentDetails();
+                    customerDetails.CustomerId = DbUtility.ReadDbColumn(DBreader, 0);
+                    customerDetails.EnterpriseId = DbUtility.ReadDbColumn(DBreader, 1);
+                    customerDetails.ESAcountEmail = DbUtility.ReadDbColumn(DBreader, 2);
+                    customerDetails.ESAPrivateKey = DbUtility.ReadDbColumn(DBreader, 3);
+                    listOfCustomers.TryAdd(customerDetails);
                 }
             }
             catch (Exception ex)
@@ -124,7 +124,7 @@ namespace AfwPubSubService
                                 if (notification.NewDeviceEvent != null)
                                 {
                                     NewDeviceEvent newDeviceEvent = notification.NewDeviceEvent;
-                                    lock ((notificationLock))
+                                    lock (notificationLock)
                                     {
                                         SQLiteUtility.InsertNewDeviceInfo(new NewDeviceData
                                         {
@@ -139,8 +139,8 @@ namespace AfwPubSubService
                                 }
                                 else if (notification.InstallFailureEvent != null)
                                 {
-                                    InstallFailureEvent installFailUrEvent = notification.InstallFailureEvent;
-                                    LogService.Log("AFW PubSub install failure : " + installFailUrEvent.FailureReason + " details = " + installFailUrEvent.FailureDetails + " product = " + installFailUrEvent.ProductId);
+                                    InstallFailureEvent installFailureEvent = notification.InstallFailureEvent;
+                                    LogService.Log("AFW PubSub install failure : " + installFailureEvent.FailureReason + " details = " + installFailureEvent.FailureDetails + " product = " + installFailureEvent.ProductId);
                                 }
                                 else if (notification.NotificationType != null)
                                 {
