@@ -166,10 +166,10 @@ namespace AfwPubSubService.Helpers
                 using (SQLiteConnection sqlite_conn = new SQLiteConnection(connectionString))
                 {
                     sqlite_conn.Open();
-                    using (SQLiteCommand selectCommand = new SQLiteCommand(query, sqlite_conn))
+                    using (SQLiteCommand deleteCommand = new SQLiteCommand(query, sqlite_conn))
                     {
-                        selectCommand.Parameters.AddWithValue("@UserID", userid);
-                        selectCommand.ExecuteNonQuery();
+                        deleteCommand.Parameters.AddWithValue("@UserID", userid);
+                        deleteCommand.ExecuteNonQuery();
                     }
                     sqlite_conn.Close();
                 }
