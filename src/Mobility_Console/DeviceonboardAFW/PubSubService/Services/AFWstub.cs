@@ -66,7 +66,7 @@ namespace AfwPubSubService
             {
                 var query = "SELECT enterprise_id_afwenrollment,serviceacountemailid_afwenrollment,serviceaccountprivatekey_afwenrollment FROM afwenrollment WHERE customer_id_afwenrollment = ?";
                 object[] parameters = { customerID };
-                enrollmentDetail = DbUtility.ExecuteQuery<object>(query, parameters, ReadEnrollmentDetails, null) as EnrollmentDetails;
+                enrollmentDetail = DbUtility.ExecuteQuery(query, parameters, ReadEnrollmentDetails, null);
             }
             catch (Exception ex)
             {
@@ -75,7 +75,7 @@ namespace AfwPubSubService
             return enrollmentDetail;
         }
 
-        private static object ReadEnrollmentDetails(OdbcDataReader DBreader, object UserObject)
+        private static EnrollmentDetails ReadEnrollmentDetails(OdbcDataReader DBreader, object UserObject)
         {
             EnrollmentDetails enrollmentDetail = new EnrollmentDetails();
             if (DBreader.Read())
